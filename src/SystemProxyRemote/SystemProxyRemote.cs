@@ -193,6 +193,7 @@ namespace SystemProxyRemote
                 DebugOutput.Log("Error while shutting down thumbnail loader: " + e.ToString());
             }
 
+            FileBrowserController?.Shutdown();
             ShutdownSocket();
         }
         
