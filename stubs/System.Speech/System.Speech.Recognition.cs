@@ -110,9 +110,9 @@ namespace System.Speech.Recognition
                 foreach (var grammar in grammars)
                 {
                     var text = grammar.Phrases?.FirstOrDefault(p => string.Equals(p, utterance, StringComparison.OrdinalIgnoreCase));
-                    var words = utterance.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (grammar.Phrases == null && words.Length > 0)
+                    if (grammar.Phrases == null && utterance.Length > 0)
                     {
+                        var words = utterance.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         for (int i = 1; i < words.Length; i++)
                             SpeechHypothesized?.Invoke(this, new SpeechHypothesizedEventArgs { Result = new RecognitionResult { Text = string.Join(" ", words, 0, i) } });
                         text = utterance;

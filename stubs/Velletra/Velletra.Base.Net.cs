@@ -171,7 +171,7 @@ namespace Velletra.Base.Net
                     int end;
                     while ((end = s.Received.IndexOf((byte) '\n')) >= 0)
                     {
-                        var line = Encoding.UTF8.GetString(s.Received.ToArray(), 0, end).Trim();
+                        var line = Encoding.UTF8.GetString(s.Received.GetRange(0, end).ToArray()).Trim();
                         s.Received.RemoveRange(0, end + 1);
                         try
                         {
