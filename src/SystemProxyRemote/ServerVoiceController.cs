@@ -65,6 +65,11 @@ namespace SystemProxyRemote
                 dictationHandler.SetEnabled(true);
                 keywordRecognizer?.SetEnabled(false);
             }
+            else
+            {
+                keywordRecognizer?.SetEnabled(false);
+                dictationHandler?.SetEnabled(false);
+            }
         }
 
         public void AddKeyword(string newKeyword) {

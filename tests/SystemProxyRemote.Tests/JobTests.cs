@@ -153,8 +153,8 @@ namespace SystemProxyRemote.Tests
         [Fact]
         public void KeywordsAreHeardFromWhenTheyAreAddedAndOtherWordsAreNot()
         {
-            Run("CAddKeyword {\"newKeyword\":\"lights on\"}|CChangeModes {\"mode\":\"KEYWORD\"}|CAddKeyword {\"newKeyword\":\"\"}|CAddKeyword {\"newKeyword\":\"next slide\"}",
-                "good morning||Next Slide", "next slide KEYWORD");
+            Run("CAddKeyword {\"newKeyword\":\"lights on\"}|CChangeModes {\"mode\":\"KEYWORD\"}|CChangeModes {\"mode\":\"NONE\"}|CChangeModes {\"mode\":\"KEYWORD\"}|CAddKeyword {\"newKeyword\":\"\"}|CAddKeyword {\"newKeyword\":\"next slide\"}",
+                "good morning||Next Slide|lights on", "next slide KEYWORD", "lights on KEYWORD");
         }
 
         [Fact]
