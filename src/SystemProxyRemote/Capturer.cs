@@ -36,8 +36,7 @@ namespace SystemProxyRemote
                 switch (evalResult)
                 {
                     case ECaptureAvailability.Available:
-                        System.Drawing.Bitmap bmp = null;
-                        bmp = screenshotter.Screenshot();
+                        var bmp = screenshotter.Screenshot();
                         if (bmp == null)
                         {
                             screenshotter.Shutdown();
