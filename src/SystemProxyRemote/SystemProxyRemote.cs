@@ -20,7 +20,7 @@ namespace SystemProxyRemote
         private static TimeSpan deadSystemTimeout = new TimeSpan(0,0,1,0);
         private static int Main(string[] args) {
             
-            System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             
             SslFixery.Fix();
 
