@@ -15,7 +15,7 @@ namespace SystemProxyRemote
         public KeywordRecognizer(Action<VoiceResult> a) {
             action = a;
             recog = new SpeechRecognitionEngine(new CultureInfo("en-US"));
-            RebuildGrammer();
+            RebuildGrammar();
             recog.SetInputToDefaultAudioDevice();
             recog.RecognizeAsync(RecognizeMode.Multiple);
         }
@@ -25,11 +25,11 @@ namespace SystemProxyRemote
             if (!string.IsNullOrEmpty(newKeyword))
             {
                 keywords.Add(newKeyword);
-                RebuildGrammer();
+                RebuildGrammar();
             }
         }
 
-        public void RebuildGrammer()
+        public void RebuildGrammar()
         {
             recog.UnloadAllGrammars();
             Grammar grammar = new Grammar(new GrammarBuilder(new Choices("tmp")));
